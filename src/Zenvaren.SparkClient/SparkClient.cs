@@ -59,6 +59,7 @@ public sealed class SparkClient
             ? new HttpClient { Timeout = options.EmbeddingRequestTimeout }
             : CrearHttpClient(options, options.EmbeddingTimeout, "embed");
         Embedding = new SparkEmbeddingService(embeddingHttpClient, options, NullLogger<SparkEmbeddingService>.Instance);
+        options.ValidarModoReranker();
         Reranker = new SparkRerankerService(
             CrearHttpClient(options, options.RerankerTimeout, "rerank"),
             options,
