@@ -6,6 +6,10 @@ namespace Zenvaren.SparkClient.Tests;
 /// <summary>Manejador que guarda cada petición con su cuerpo y responde con la función dada.</summary>
 internal sealed class Grabador(Func<HttpRequestMessage, string, HttpResponseMessage> responder) : HttpMessageHandler
 {
+    /// <summary>Entidad y lote válidos (UUID) para las peticiones por Silbo.</summary>
+    public const string Entidad = "0f8fad5b-d9cb-469f-a165-70867728950e";
+    public const string Lote = "7c9e6679-7425-40de-944b-e07fc1f90ae7";
+
     public List<(HttpRequestMessage Peticion, string Cuerpo)> Peticiones { get; } = [];
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
