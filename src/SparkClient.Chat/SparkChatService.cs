@@ -40,7 +40,7 @@ internal class SparkChatService : ISparkChatService
         var body = new ChatRequest
         {
             Model    = _options.ChatModel,
-            Messages = messages.Select(m => new ChatMessageDto { Role = m.Role, Content = m.Content }).ToList()
+            Messages = messages.ToList()
         };
 
         var url = $"{_options.ChatBaseUrl}/v1/chat/completions";
@@ -72,14 +72,8 @@ internal class SparkChatService : ISparkChatService
 
     private sealed class ChatRequest
     {
-        [JsonPropertyName("model")]    public string               Model    { get; set; } = string.Empty;
-        [JsonPropertyName("messages")] public List<ChatMessageDto> Messages { get; set; } = [];
-    }
-
-    private sealed class ChatMessageDto
-    {
-        [JsonPropertyName("role")]    public string Role    { get; set; } = string.Empty;
-        [JsonPropertyName("content")] public string Content { get; set; } = string.Empty;
+        [JsonPropertyName("model")]    public string                 Model    { get; set; } = string.Empty;
+        [JsonPropertyName("messages")] public List<SparkChatMessage> Messages { get; set; } = [];
     }
 
     private sealed class ChatResponse
@@ -89,6 +83,6 @@ internal class SparkChatService : ISparkChatService
 
     private sealed class ChatChoice
     {
-        [JsonPropertyName("message")] public ChatMessageDto? Message { get; set; }
+        [JsonPropertyName("message")] public SparkChatMessage? Message { get; set; }
     }
 }
