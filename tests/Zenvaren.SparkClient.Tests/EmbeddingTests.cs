@@ -25,6 +25,15 @@ public class EmbeddingTests
         return Grabador.Json(JsonSerializer.Serialize(new { data = Enumerable.Range(0, textos).Select(i => new { index = i, embedding = new[] { (float)i } }) }));
     }
 
+    /// <summary>Un 429 con el cuerpo dado y, si lo hay, su Retry-After en segundos.</summary>
+    private static HttpResponseMessage Demasiadas(string error, int? retryAfter)
+    {
+        var respuesta = Grabador.Json(error, HttpStatusCode.TooManyRequests);
+        if (retryAfter is not null)
+            respuesta.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(retryAfter.Value));
+        return respuesta;
+    }
+
     [Fact]
     public async Task Spark_DevuelveElLoteEnOrdenDeEntrada_YSaneaElLote()
     {
@@ -75,12 +84,7 @@ public class EmbeddingTests
     public async Task Silbo_Background429ConRetryAfter_ReintentaDosVecesEsperandoLoMayor()
     {
         var retryAfter = new Queue<int>([20, 1, 1]);
-        var grabador = new Grabador((_, _) =>
-        {
-            var respuesta = Grabador.Json("""{"code":"rate_limited"}""", HttpStatusCode.TooManyRequests);
-            respuesta.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(retryAfter.Dequeue()));
-            return respuesta;
-        });
+        var grabador = new Grabador((_, _) => Demasiadas("""{"code":"rate_limited"}""", retryAfter.Dequeue()));
         var cliente = grabador.Cliente(Silbo);
         var esperas = new List<TimeSpan>();
         ((SparkEmbeddingService)cliente.Embedding).Esperar = (espera, _) => { esperas.Add(espera); return Task.CompletedTask; };
@@ -96,13 +100,7 @@ public class EmbeddingTests
     [InlineData("interactive", 1, """{"code":"Ana García"}""", "(respuesta sin código)")]
     public async Task Silbo_429SinReintento_FallaAlMomentoConSoloElCodigo(string clase, int? retryAfter, string error, string codigo)
     {
-        var grabador = new Grabador((_, _) =>
-        {
-            var respuesta = Grabador.Json(error, HttpStatusCode.TooManyRequests);
-            if (retryAfter is not null)
-                respuesta.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(retryAfter.Value));
-            return respuesta;
-        });
+        var grabador = new Grabador((_, _) => Demasiadas(error, retryAfter));
         var cliente = grabador.Cliente(Silbo);
 
         var ex = await Assert.ThrowsAsync<HttpRequestException>(() => cliente.Embedding.EmbedAsync("hola", Atribucion(clase)));
