@@ -25,5 +25,9 @@ public class NerTests
         var (peticion, cuerpo) = Assert.Single(grabador.Peticiones);
         Assert.Equal("http://spark:8003/ner", peticion.RequestUri!.ToString());
         Assert.Equal(4, JsonDocument.Parse(cuerpo).RootElement.GetProperty("page").GetInt32());
+
+        // Sin página en las opciones vale la del argumento.
+        await cliente.Ner.AnalyzeAsync("Ana", 2, new SparkNerOptions { MinScore = 0.5f });
+        Assert.Equal(2, JsonDocument.Parse(grabador.Peticiones[1].Cuerpo).RootElement.GetProperty("page").GetInt32());
     }
 }

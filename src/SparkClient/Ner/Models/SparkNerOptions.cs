@@ -3,9 +3,9 @@ namespace Zenvaren.SparkClient.Ner.Models;
 public class SparkNerOptions
 {
     /// <summary>
-    /// Página a la que pertenece el texto.
+    /// Página a la que pertenece el texto. <c>null</c> (default) usa el argumento <c>page</c>.
     /// </summary>
-    public int Page { get; set; }
+    public int? Page { get; set; }
 
     /// <summary>
     /// Umbral mínimo de score. Las entidades por debajo se filtran en el cliente.
