@@ -186,7 +186,7 @@ internal class SparkEmbeddingService : ISparkEmbeddingService
             AtribucionSilbo atribucion,
             CancellationToken ct)
     {
-        var request = new EmbeddingRequest { Input = trozo, Model = "BAAI/bge-m3" };
+        var request = new EmbeddingRequest { Input = trozo, Model = SparkClientOptions.SilboEmbeddingModel };
         var cuerpo = JsonSerializer.SerializeToUtf8Bytes(request, _jsonOpts);
         var reintentar = atribucion.Clase == SparkEmbeddingLimits.BackgroundServiceClass;
         var intento = 0;
@@ -281,7 +281,7 @@ internal class SparkEmbeddingService : ISparkEmbeddingService
                 "Los embeddings por Silbo exigen la operación del catálogo.");
 
         // Silbo solo sirve un modelo: cualquier otro se rechaza antes de enviar.
-        if (!string.Equals(options.Model ?? _options.EmbeddingModel, "BAAI/bge-m3", StringComparison.Ordinal))
+        if (!string.Equals(options.Model ?? _options.EmbeddingModel, SparkClientOptions.SilboEmbeddingModel, StringComparison.Ordinal))
             throw new InvalidOperationException(
                 "Silbo solo sirve el modelo 'BAAI/bge-m3'.");
 
