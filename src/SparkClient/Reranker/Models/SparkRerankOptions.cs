@@ -16,7 +16,7 @@ public class SparkRerankOptions
     public bool ReturnDocuments { get; set; }
 
     /// <summary>
-    /// Maleta de procedencia para trazabilidad (RCLs e incidencias), tanto
+    /// Identificador de procedencia para trazabilidad (RCLs e incidencias), tanto
     /// estándar como por Silbo.
     /// </summary>
     public string?          BatchId         { get; set; }
